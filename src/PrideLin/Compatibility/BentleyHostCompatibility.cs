@@ -1,14 +1,5 @@
 namespace PrideLin.Compatibility
 {
-    public enum BentleyHostCompatibilityStatus
-    {
-        CompatibleGeneration,
-        UnsupportedHostFamily,
-        UnknownVersion,
-        UnsupportedOlderVersion,
-        UnverifiedNewerGeneration
-    }
-
     public sealed class BentleyHostCompatibilityResult
     {
         internal BentleyHostCompatibilityResult(
