@@ -25,10 +25,11 @@ internal sealed class HelpLinkLabel : LinkLabel
         Padding = new Padding(18, 0, 0, 0); ActiveLinkColor = VisitedLinkColor = LinkColor = SystemColors.HotTrack; LinkBehavior = LinkBehavior.HoverUnderline; Cursor = Cursors.Hand; }
     protected override void OnPaint(PaintEventArgs e)
     {
-        base.OnPaint(e);
+        // Mono's LinkLabel leaves the clip at the link text, which would hide the icon.
+        using (Region clip = e.Graphics.Clip) { base.OnPaint(e); e.Graphics.Clip = clip; }
         Graphics graphics = e.Graphics; GraphicsState original = graphics.Save();
         // The icon is drawn in 14×14 units at 96 DPI and scaled to the control's DPI.
-        float scale = DeviceDpi / 96f;
+        float scale = MainWindowSize.DeviceDpi(this) / 96f;
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
         graphics.TranslateTransform(0, (Height - 14 * scale) / 2);
         graphics.ScaleTransform(scale, scale);

@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using System.Runtime.CompilerServices;
 
 namespace GarvaDex;
 
@@ -44,6 +45,37 @@ internal static class MainWindowSize {
     /// For example, 1180 at 144 DPI rounds to 1770.
     /// </summary>
     private static int Scale(int value, int dpi) => (int)Math.Round(value * (dpi / 96.0));
+
+    /// <summary>
+    /// The control's DPI. Mono's Windows Forms lacks Control.DeviceDpi, so there it is 96.
+    /// </summary>
+    internal static int DeviceDpi(Control control) {
+        try { return RuntimeDeviceDpi(control); }
+        catch (Exception ex) when (ex is MissingMethodException or TypeLoadException) { return 96; }
+    }
+
+    /// <summary>Control.LogicalToDeviceUnits, or the value unchanged at Mono's 96 DPI.</summary>
+    internal static int LogicalToDeviceUnits(Control control, int value) {
+        try { return RuntimeLogicalToDeviceUnits(control, value); }
+        catch (Exception ex) when (ex is MissingMethodException or TypeLoadException) { return value; }
+    }
+
+    /// <summary>Subscribes Form.DpiChanged; where the runtime lacks it, nothing is subscribed.</summary>
+    internal static void SubscribeDpiChanged(Form form, Action handler) {
+        try { RuntimeSubscribeDpiChanged(form, handler); }
+        catch (Exception ex) when (ex is MissingMethodException or TypeLoadException) { }
+    }
+
+    // Each runtime member is named only in its own non-inlined method, which fails as it is
+    // compiled where the member is missing.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int RuntimeDeviceDpi(Control control) => control.DeviceDpi;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int RuntimeLogicalToDeviceUnits(Control control, int value) => control.LogicalToDeviceUnits(value);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void RuntimeSubscribeDpiChanged(Form form, Action handler) => form.DpiChanged += (_, _) => handler();
 
     internal static Size? Read() {
         try {

@@ -122,7 +122,7 @@ internal sealed class SetupDialog : Form {
 
         Load += (_, _) => FitToWorkingArea();
         // Deferred so the refit runs after Windows Forms has finished rescaling for the new DPI.
-        DpiChanged += (_, _) => BeginInvoke(() => FitToWorkingArea());
+        MainWindowSize.SubscribeDpiChanged(this, () => BeginInvoke(() => FitToWorkingArea()));
         Shown += (_, _) => safeButton.Focus();
     }
 
@@ -142,10 +142,10 @@ internal sealed class SetupDialog : Form {
     /// the work area, and AutoScroll covers the rest. At 144 DPI the width becomes 855.
     /// </summary>
     private void FitToWorkingArea() {
-        Rectangle work = MainWindowSize.AvailableArea(Screen.FromControl(this).WorkingArea, DeviceDpi);
+        Rectangle work = MainWindowSize.AvailableArea(Screen.FromControl(this).WorkingArea, MainWindowSize.DeviceDpi(this));
         Size frame = Size - ClientSize;
         // Math.Max keeps both sizes positive on very small work areas.
-        int width = Math.Max(1, Math.Min(LogicalToDeviceUnits(570), work.Width - frame.Width));
+        int width = Math.Max(1, Math.Min(MainWindowSize.LogicalToDeviceUnits(this, 570), work.Width - frame.Width));
         int maximumHeight = Math.Max(1, work.Height - frame.Height);
         // Reserves room for a vertical scroll bar so wrapped text is never covered when the height
         // is capped.
