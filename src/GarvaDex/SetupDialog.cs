@@ -126,7 +126,7 @@ internal sealed class SetupDialog : Form {
         Shown += (_, _) => safeButton.Focus();
     }
 
-    private static Button MakeButton(string text, DialogResult result, int width) => new() {
+    internal static Button MakeButton(string text, DialogResult result, int width) => new() {
         Text = text,
         DialogResult = result,
         AutoSize = true,
