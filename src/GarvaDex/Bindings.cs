@@ -359,11 +359,10 @@ internal static class InstallerBinding
             LiveBinding.AuthorizeMachine();
             string[] requested = ParseTargets(targetList);
             RequireClosedApplications();
-            if (!register) VerifyInstalledFilesAvailable();
+            if (!register) { VerifyInstalledFilesAvailable(); return 0; }
             // Every target is selected and inspected before any write, so a conflict found here
             // stops the run with nothing changed.
             var targets = SelectTargets(requested);
-            if (!register) return 0;
             foreach (var target in targets)
             {
                 BindingResult result = LiveBinding.Mutate(true, target, LiveBinding.ContentRoot);
