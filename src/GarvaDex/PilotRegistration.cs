@@ -1,7 +1,5 @@
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using IOPath = System.IO.Path;
 
 namespace GarvaDex;
 
@@ -41,8 +39,8 @@ internal static class PilotRegistration {
             throw new ArgumentException("Invalid binding evidence name: " + evidenceName);
         if (!GraphingsBinding.DirectoryPresent(state)) Directory.CreateDirectory(state);
         state = GraphingsBinding.CheckedDirectory(state);
-        string cfg = GraphingsBinding.LocalPath(IOPath.Combine(applicationDirectory, GraphingsBinding.FileName));
-        string evidence = IOPath.Combine(state, evidenceName);
+        string cfg = GraphingsBinding.LocalPath(Path.Combine(applicationDirectory, GraphingsBinding.FileName));
+        string evidence = Path.Combine(state, evidenceName);
         // A log that cannot be opened stops the run before anything changes.
         using FileStream log = OpenLog(state);
         bool existed = CheckFileIfPresent(evidence);
@@ -59,7 +57,7 @@ internal static class PilotRegistration {
             result = approvedForeign is null
                 ? Step(log, "Register", cfg, () => GraphingsBinding.Register(applicationDirectory, root))
                 : Step(log, "ReplaceForeign", cfg, () => GraphingsBinding.ReplaceForeign(applicationDirectory, root,
-                    approvedForeign, IOPath.Combine(state, $"{evidenceName[..^".cfgpath.txt".Length]}-{Guid.NewGuid():N}.bak"),
+                    approvedForeign, Path.Combine(state, $"{evidenceName[..^".cfgpath.txt".Length]}-{Guid.NewGuid():N}.bak"),
                     backup => WriteLog(log, "Backup", backup, "Written")));
         } else
             result = Step(log, "Unregister", cfg, () => GraphingsBinding.Unregister(applicationDirectory, root));
@@ -93,7 +91,7 @@ internal static class PilotRegistration {
     /// sends each write straight to the file.
     /// </summary>
     private static FileStream OpenLog(string state) {
-        string path = IOPath.Combine(state, LogName);
+        string path = Path.Combine(state, LogName);
         CheckFileIfPresent(path);
         return new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.Read, 1);
     }

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.IO;
 using System.Reflection;
-using IOPath = System.IO.Path;
 
 namespace GarvaDex;
 
@@ -66,7 +65,7 @@ internal static class Program {
 
     private static int StartElevatedGui(string[] args) {
         try {
-            string gui = IOPath.Combine(AppContext.BaseDirectory, "GarvaDex.Gui.exe");
+            string gui = Path.Combine(AppContext.BaseDirectory, "GarvaDex.Gui.exe");
             ProcessStartInfo start = new() {
                 FileName = gui,
                 WorkingDirectory = AppContext.BaseDirectory,
