@@ -101,7 +101,7 @@ internal static class BentleyProductDiscovery
                         if (directoryState == "ApplicationDirectoryPresent")
                         {
                             var cfg = Path.Combine(applicationDirectory,
-                                "graphings_std_app.cfg");
+                                GraphingsBinding.FileName);
                             try
                             {
                                 // Only the attributes are read, never the file contents, so the

@@ -59,7 +59,7 @@ namespace GarvaDex; internal static class BindingCleanup
             if (!GraphingsBinding.DirectoryPresent(location)) continue;
             var result = GraphingsBinding.Unregister(location, root);
             if (result == BindingResult.Conflict) return Conflict(location);
-            Console.WriteLine($"{result}: {Path.Combine(location, "graphings_std_app.cfg")}");
+            Console.WriteLine($"{result}: {Path.Combine(location, GraphingsBinding.FileName)}");
             removed |= result == BindingResult.Removed;
         }
         // Final pass confirms each location is now empty, including any changed during removal.
@@ -70,7 +70,7 @@ namespace GarvaDex; internal static class BindingCleanup
     private static BindingResult Conflict(string directory)
     {
         Console.Error.WriteLine("Conflicting binding: " +
-            Path.Combine(directory, "graphings_std_app.cfg"));
+            Path.Combine(directory, GraphingsBinding.FileName));
         return BindingResult.Conflict;
     }
     private static BindingState Inspect(string directory, string root)
@@ -108,7 +108,7 @@ namespace GarvaDex; internal static class BindingCleanup
             if (!string.Equals(text, normalized + "\r\n", StringComparison.OrdinalIgnoreCase) ||
                 parent is null || !parent.EndsWith(@"\config\appl",
                     StringComparison.OrdinalIgnoreCase) ||
-                !string.Equals(Path.GetFileName(normalized), "graphings_std_app.cfg",
+                !string.Equals(Path.GetFileName(normalized), GraphingsBinding.FileName,
                     StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Unexpected CFG path in binding evidence: " + file);
             yield return parent;

@@ -50,7 +50,7 @@ namespace GarvaDex; internal static class BindingCommand
             var target = LiveBinding.Select(inventory, identity[0], identity[1], mutate);
             var directory = target.ApplicationDirectory;
             Console.WriteLine("Target: " + target.DisplayProductName);
-            Console.WriteLine("CFG: " + Path.Combine(directory, "graphings_std_app.cfg"));
+            Console.WriteLine("CFG: " + Path.Combine(directory, GraphingsBinding.FileName));
             // This prints the requested root, which may differ from the one used when mutating.
             Console.WriteLine("Content root: " +
                 GraphingsBinding.LocalPath(args[5]));
