@@ -249,10 +249,10 @@ internal static class GraphingsBinding
         if (!MatchesForeign(directory, root, approved)) return BindingResult.Conflict;
         // The approved bytes are written to the backup before the target is touched. CreateNew
         // throws if the backup path already exists, so an earlier backup is never overwritten.
-        using (FileStream source = new(backup, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+        using (FileStream backupFile = new(backup, FileMode.CreateNew, FileAccess.Write, FileShare.None))
         {
-            source.Write(approved);
-            source.Flush(true);
+            backupFile.Write(approved);
+            backupFile.Flush(true);
         }
         backupReady(backup);
         // The temporary file sits in the application directory itself, so File.Replace and
@@ -422,11 +422,11 @@ internal static class InstallerBinding
 
     private static void VerifyInstalledFilesAvailable()
     {
-        string program = LiveBinding.ContentRoot;
-        string? application = Path.GetDirectoryName(program);
+        string contentRoot = LiveBinding.ContentRoot;
+        string? installDirectory = Path.GetDirectoryName(contentRoot);
         // When running from the install directory, the tool's own binaries are in use. Only the
         // payload is probed then.
-        if (!string.Equals(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory), application,
+        if (!string.Equals(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory), installDirectory,
             StringComparison.OrdinalIgnoreCase))
         {
             string[] appFiles =
@@ -436,10 +436,10 @@ internal static class InstallerBinding
                 "GarvaDex.runtimeconfig.json",
                 "cs/GarvaDex.resources.dll", "sk/GarvaDex.resources.dll"
             ];
-            foreach (string name in appFiles) VerifyFile(Path.Combine(application!, name));
+            foreach (string name in appFiles) VerifyFile(Path.Combine(installDirectory!, name));
         }
         foreach (string name in GraphingsBinding.PayloadFiles)
-            VerifyFile(Path.Combine(program, name));
+            VerifyFile(Path.Combine(contentRoot, name));
     }
 
     private static void VerifyFile(string path)
